@@ -1,0 +1,42 @@
+using System;
+using Library.Business;
+namespace MyLog
+{
+    public class Log_DB
+    {
+        public void setLog(string _NameClass, string _Desc)
+        {
+            try
+            {
+                Cls_SYS_LogErr clsErr = new Cls_SYS_LogErr();
+                if (clsErr.countRows(false) > 50)
+                {
+                    Detete_ALL();
+                }
+                clsErr.Time_Sort = DateTime.Now;
+                clsErr.NameClass = _NameClass;
+                clsErr.Description = _Desc;
+                clsErr.doInsert();
+            }
+            catch (Exception ex)
+            {
+                throw ex;
+            }
+
+        }
+        public void Detete_ALL()
+        {
+            try
+            {
+                Cls_SYS_LogErr clsErr = new Cls_SYS_LogErr();
+                clsErr.doSQL("TRUNCATE TABLE tbSYS_LogErr");
+            }
+            catch (Exception ex)
+            {
+                throw ex;
+            }
+
+        }
+
+    }
+}
