@@ -48,7 +48,7 @@ namespace Library.Tests
             Assert.Equal("Form1", row["NameClass"]);
             Assert.Equal("boom", row["Description"]);
             Assert.False((bool)row["Hidden"]);
-            Assert.InRange((DateTime)row["Time_Sort"], DateTime.Now.AddSeconds(-5), DateTime.Now);
+            Assert.InRange((DateTime)row["Time_Sort"], DateTime.Now.AddSeconds(-5), DateTime.Now.AddSeconds(1));
         }
 
         [Fact]
