@@ -34,9 +34,14 @@ namespace Library.Tests
             return new Cls_SYS_LogErr().getMaxIdAuto();
         }
 
-        private DataRow[] Rows()
+        private static DataRow[] Rows(DataTable table)
         {
-            return _log.getDataTable_My().Rows.Cast<DataRow>().ToArray();
+            return table.Rows.Cast<DataRow>().ToArray();
+        }
+
+        private static object[] Ids(DataTable table)
+        {
+            return Rows(table).Select(r => r["Id"]).ToArray();
         }
 
         [Fact]
@@ -44,7 +49,7 @@ namespace Library.Tests
         {
             new Log_DB().setLog("Form1", "boom");
 
-            DataRow row = Assert.Single(Rows());
+            DataRow row = Assert.Single(Rows(_log.getDataTable_My()));
             Assert.Equal("Form1", row["NameClass"]);
             Assert.Equal("boom", row["Description"]);
             Assert.False((bool)row["Hidden"]);
@@ -60,7 +65,7 @@ namespace Library.Tests
 
             logDb.setLog("Form1", "last");
 
-            Assert.Equal("last", Assert.Single(Rows())["Description"]);
+            Assert.Equal("last", Assert.Single(Rows(_log.getDataTable_My()))["Description"]);
         }
 
         [Fact]
@@ -71,7 +76,7 @@ namespace Library.Tests
 
             new Log_DB().Detete_ALL();
 
-            Assert.Empty(Rows());
+            Assert.Empty(Rows(_log.getDataTable_My()));
         }
 
         [Fact]
@@ -79,7 +84,7 @@ namespace Library.Tests
         {
             Assert.Equal(1, new Cls_SYS_LogErr { NameClass = "A", Description = "no time" }.doInsert());
 
-            DataRow row = Assert.Single(Rows());
+            DataRow row = Assert.Single(Rows(_log.getDataTable_My()));
             Assert.Equal(DBNull.Value, row["Time_Sort"]);
             Assert.Equal("no time", row["Description"]);
         }
@@ -110,8 +115,8 @@ namespace Library.Tests
 
             Assert.Equal(1, _log.countRows(true));
             Assert.Equal(1, _log.countRows(false));
-            Assert.Equal(id, Assert.Single(_log.getDataTable_Hidden(true).Rows.Cast<DataRow>())["Id"]);
-            Assert.Equal("shown", Assert.Single(_log.getDataTable_Hidden(false).Rows.Cast<DataRow>())["Description"]);
+            Assert.Equal(id, Assert.Single(Rows(_log.getDataTable_Hidden(true)))["Id"]);
+            Assert.Equal("shown", Assert.Single(Rows(_log.getDataTable_Hidden(false)))["Description"]);
 
             new Cls_SYS_LogErr { Id_find = id, Hidden = false }.doUpdateHidden();
             Assert.Equal(0, _log.countRows(true));
@@ -125,7 +130,7 @@ namespace Library.Tests
 
             Assert.Equal(1, new Cls_SYS_LogErr { Id_find = id }.doDelete());
 
-            Assert.Equal("keep me", Assert.Single(Rows())["Description"]);
+            Assert.Equal("keep me", Assert.Single(Rows(_log.getDataTable_My()))["Description"]);
         }
 
         [Fact]
@@ -134,9 +139,9 @@ namespace Library.Tests
             int first = Insert("A", "one", DateTime.Now.AddMinutes(-1));
             int second = Insert("B", "two", DateTime.Now);
 
-            Assert.Equal(new object[] { second, first }, Rows().Select(r => r["Id"]));
-            Assert.Equal("one", Assert.Single(_log.getDataTable_My(first).Rows.Cast<DataRow>())["Description"]);
-            Assert.Equal(new object[] { first, second }, _log.getDataTable_My_Key().Rows.Cast<DataRow>().Select(r => r["Id"]));
+            Assert.Equal(new object[] { second, first }, Ids(_log.getDataTable_My()));
+            Assert.Equal("one", Assert.Single(Rows(_log.getDataTable_My(first)))["Description"]);
+            Assert.Equal(new object[] { first, second }, Ids(_log.getDataTable_My_Key()));
             Assert.True(new Cls_SYS_LogErr { Id = first }.countRows_Key());
             Assert.False(new Cls_SYS_LogErr { Id = second + 1 }.countRows_Key());
             Assert.Equal(second, _log.getMaxIdAuto());
@@ -149,9 +154,9 @@ namespace Library.Tests
             int b = Insert("B", "new", DateTime.Now);
             int a = Insert("A", "newest", DateTime.Now.AddMinutes(1));
 
-            Assert.Equal(new object[] { a, old }, _log.getDataTable_Where("NameClass = 'A'", "Id DESC").Rows.Cast<DataRow>().Select(r => r["Id"]));
-            Assert.Equal(new object[] { old, b, a }, _log.getDataTable_Where(" ", "").Rows.Cast<DataRow>().Select(r => r["Id"]));
-            Assert.Equal(new object[] { a, old }, _log.getDataTable_Time(" WHERE NameClass = 'A'").Rows.Cast<DataRow>().Select(r => r["Id"]));
+            Assert.Equal(new object[] { a, old }, Ids(_log.getDataTable_Where("NameClass = 'A'", "Id DESC")));
+            Assert.Equal(new object[] { old, b, a }, Ids(_log.getDataTable_Where(" ", "")));
+            Assert.Equal(new object[] { a, old }, Ids(_log.getDataTable_Time(" WHERE NameClass = 'A'")));
         }
 
         [Fact]
@@ -161,7 +166,7 @@ namespace Library.Tests
 
             Assert.True(_log.doSQL("UPDATE tbSYS_LogErr SET Description = 'by sql' WHERE Id = " + id));
 
-            DataRow row = Assert.Single(_log.getDataTable_SQL_pro("SELECT Id, Description FROM tbSYS_LogErr").Rows.Cast<DataRow>());
+            DataRow row = Assert.Single(Rows(_log.getDataTable_SQL_pro("SELECT Id, Description FROM tbSYS_LogErr")));
             Assert.Equal(id, row["Id"]);
             Assert.Equal("by sql", row["Description"]);
             Assert.Throws<SqlException>(() => _log.doSQL("UPDATE NoSuchTable SET Id = 1"));
@@ -173,7 +178,7 @@ namespace Library.Tests
             Assert.Null(_log.getDataTable_Where("NoSuchColumn = 1", ""));
             Assert.Equal(-1, new Cls_SYS_LogErr { Description = "no name" }.doInsert());
 
-            DataRow[] rows = Rows();
+            DataRow[] rows = Rows(_log.getDataTable_My());
             Assert.Equal(2, rows.Length);
             Assert.All(rows, r => Assert.Equal("tbSYS_LogErr", r["NameClass"]));
             Assert.Contains(rows, r => r["Description"].ToString().Contains("NoSuchColumn"));
