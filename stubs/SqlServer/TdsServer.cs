@@ -184,20 +184,16 @@ namespace SqlServer
         {
             var w = new BinaryWriter(o);
             int n = reader.FieldCount, count = 0;
-            var types = new string[n];
+            var types = new byte[n][];  // each column's TYPE_INFO: int, bit, datetime, else nvarchar (PLP)
             w.Write((byte)0x81); w.Write((ushort)n);
             for (int i = 0; i < n; i++)
             {
                 string t = reader.GetDataTypeName(i).ToLowerInvariant();
-                types[i] = t.Contains("int") ? "int" : t == "datetime" || t == "bit" ? t : "nvarchar";
-                w.Write(0); w.Write((short)1);
-                w.Write(types[i] switch
-                {
-                    "int" => new byte[] { 0x26, 4 },
-                    "bit" => new byte[] { 0x68, 1 },
-                    "datetime" => new byte[] { 0x6F, 8 },
-                    _ => new byte[] { 0xE7, 0xFF, 0xFF, 9, 4, 0xD0, 0, 0x34 },
-                });
+                types[i] = t.Contains("int") ? new byte[] { 0x26, 4 }
+                    : t == "bit" ? new byte[] { 0x68, 1 }
+                    : t == "datetime" ? new byte[] { 0x6F, 8 }
+                    : new byte[] { 0xE7, 0xFF, 0xFF, 9, 4, 0xD0, 0, 0x34 };
+                w.Write(0); w.Write((short)1); w.Write(types[i]);
                 string name = reader.GetName(i);
                 w.Write((byte)name.Length); w.Write(Encoding.Unicode.GetBytes(name));
             }
@@ -207,7 +203,7 @@ namespace SqlServer
                 for (int i = 0; i < n; i++)
                 {
                     bool isNull = reader.IsDBNull(i);
-                    if (types[i] == "nvarchar")
+                    if (types[i][0] == 0xE7)
                     {
                         if (isNull) { w.Write(-1L); continue; }
                         var b = Encoding.Unicode.GetBytes(reader.GetValue(i).ToString());
@@ -216,10 +212,10 @@ namespace SqlServer
                         w.Write(0);
                         continue;
                     }
-                    w.Write((byte)(isNull ? 0 : types[i] == "int" ? 4 : types[i] == "bit" ? 1 : 8));
+                    w.Write((byte)(isNull ? 0 : types[i][1]));
                     if (isNull) continue;
-                    if (types[i] == "int") w.Write(reader.GetInt32(i));
-                    else if (types[i] == "bit") w.Write(reader.GetBoolean(i));
+                    if (types[i][0] == 0x26) w.Write(reader.GetInt32(i));
+                    else if (types[i][0] == 0x68) w.Write(reader.GetBoolean(i));
                     else
                     {
                         var d = reader.GetDateTime(i);
