@@ -136,6 +136,7 @@ namespace Library.Tests
         [Fact]
         public void Lookups_FindRowsAndIds()
         {
+            Assert.Equal(0, _log.getMaxIdAuto());
             int first = Insert("A", "one", DateTime.Now.AddMinutes(-1));
             int second = Insert("B", "two", DateTime.Now);
 

@@ -146,7 +146,8 @@ namespace Library.Business
             try
             {
                 myConnect.Open();
-                return (int)myCommand.ExecuteScalar();
+                object maxId = myCommand.ExecuteScalar();
+                return maxId == DBNull.Value ? 0 : (int)maxId;
             }
             catch (SqlException ex)
             {
@@ -355,7 +356,7 @@ namespace Library.Business
             }
             finally
             {
-                if (myCommand != null) myConnect.Dispose();
+                if (myCommand != null) myCommand.Dispose();
                 if (myConnect != null) myConnect.Close();
 
             }
@@ -386,7 +387,7 @@ namespace Library.Business
             }
             finally
             {
-                if (myCommand != null) myConnect.Dispose();
+                if (myCommand != null) myCommand.Dispose();
                 if (myConnect != null) myConnect.Close();
 
             }
@@ -415,7 +416,7 @@ namespace Library.Business
             }
             finally
             {
-                if (myCommand != null) myConnect.Dispose();
+                if (myCommand != null) myCommand.Dispose();
                 if (myConnect != null) myConnect.Close();
 
             }
@@ -442,7 +443,7 @@ namespace Library.Business
             }
             finally
             {
-                if (myCommand != null) myConnect.Dispose();
+                if (myCommand != null) myCommand.Dispose();
                 if (myConnect != null) myConnect.Close();
 
             }
@@ -469,7 +470,7 @@ namespace Library.Business
             }
             finally
             {
-                if (myCommand != null) myConnect.Dispose();
+                if (myCommand != null) myCommand.Dispose();
                 if (myConnect != null) myConnect.Close();
 
             }
