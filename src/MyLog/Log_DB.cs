@@ -4,10 +4,15 @@ namespace MyLog
 {
     public class Log_DB
     {
+        // set while setLog runs, so that its own failed calls, which log through setLog, don't call it again without end
+        [ThreadStatic]
+        private static bool _inSetLog;
         public void setLog(string _NameClass, string _Desc)
         {
+            if (_inSetLog) return;
             try
             {
+                _inSetLog = true;
                 Cls_SYS_LogErr clsErr = new Cls_SYS_LogErr();
                 if (clsErr.countRows(false) > 50)
                 {
@@ -21,6 +26,10 @@ namespace MyLog
             catch (Exception ex)
             {
                 throw ex;
+            }
+            finally
+            {
+                _inSetLog = false;
             }
 
         }

@@ -54,6 +54,17 @@ namespace Library.Tests
             Assert.Equal("boom", row["Description"]);
             Assert.False((bool)row["Hidden"]);
             Assert.InRange((DateTime)row["Time_Sort"], DateTime.Now.AddSeconds(-5), DateTime.Now.AddSeconds(1));
+
+            string connectionString = AccessDB.ConnectionString;
+            AccessDB.ConnectionString = "Data Source=127.0.0.1,1;User ID=sa;Password=x;Encrypt=false;Connect Timeout=2";
+            try
+            {
+                Assert.Throws<SqlException>(() => new Log_DB().setLog("Form1", "server down"));
+            }
+            finally
+            {
+                AccessDB.ConnectionString = connectionString;
+            }
         }
 
         [Fact]
