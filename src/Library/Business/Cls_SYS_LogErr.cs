@@ -93,8 +93,7 @@ namespace Library.Business
             try
             {
                 myConnect.Open();
-                int count = (int)myCommand.ExecuteScalar();
-                return count;
+                return (int)myCommand.ExecuteScalar();
             }
             catch (SqlException ex)
             {
